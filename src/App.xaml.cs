@@ -45,7 +45,7 @@ public partial class App : Application
         _mutex = new Mutex(true, PreviewMode ? "Local\\SpotStart.Preview.v1" : "Local\\SpotStart.Launcher.v1", out _ownsMutex);
         if (!_ownsMutex)
         {
-            var existing = NativeMethods.FindWindow(null, CommandWindowTitle);
+            var existing = NativeMethods.FindWindow(null, PreviewMode ? CommandWindowTitle + ".Preview" : CommandWindowTitle);
             if (existing != IntPtr.Zero) NativeMethods.PostMessage(existing, OpenMessage, IntPtr.Zero, IntPtr.Zero);
             Shutdown(); return;
         }

@@ -6,6 +6,9 @@ namespace SpotStart;
 public partial class FolderFlyoutView:UserControl
 {public FolderFlyoutView(){InitializeComponent();}}
 
+// A subfolder's row in a folder flyout.
+sealed record FolderRow(ProgramFolder Folder);
+
 sealed class FolderContentTemplateSelector:DataTemplateSelector
 {
 	readonly DataTemplate folder;

@@ -1,5 +1,7 @@
 namespace SpotStart;
 
+internal enum RemovalKind { FolderMember, Folder, Favorite, CustomProgram }
+
 // One removal request from the menu editor: what kind of item, its
 // identity, and for a folder member the folder that holds it.
 internal sealed record MenuRemoval( RemovalKind Kind, string Id, string? FolderId = null );

@@ -1,0 +1,8 @@
+namespace SpotStart;
+
+public enum ClickMode
+{
+    SingleClick,
+    DoubleClick,
+    KeyboardOnly
+}
