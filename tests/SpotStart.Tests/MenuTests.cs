@@ -137,5 +137,6 @@ public class MenuTests
         Assert.Equal(0, again.Added);
         Assert.Equal([tool], again.Ids);
         Assert.Single(settings.CustomPrograms);
+        Directory.Delete(directory, true);
     }
 }

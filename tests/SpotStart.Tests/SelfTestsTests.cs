@@ -10,5 +10,6 @@ public class SelfTestsTests
         Assert.Equal(0, await SelfTests.RunAsync(directory));
         Assert.Empty(Directory.GetDirectories(directory));
         Assert.Contains("Self-test passed", File.ReadAllText(Path.Combine(directory, "spotstart.log")));
+        Directory.Delete(directory, true);
     }
 }

@@ -1,9 +1,11 @@
 namespace SpotStart.Tests;
 
-public class SettingsStoreTests
+public class SettingsStoreTests : IDisposable
 {
     private readonly SettingsStore _store = new(Directory.CreateTempSubdirectory().FullName);
     private string SettingsFile => Path.Combine(_store.DirectoryPath, "settings.json");
+
+    public void Dispose() => Directory.Delete(_store.DirectoryPath, true);
 
     [Fact]
     public void SavedSettings_LoadBack()
