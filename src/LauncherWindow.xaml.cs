@@ -427,7 +427,8 @@ public partial class LauncherWindow : Window
             return;
         }
         var before = (MenuPrograms.ContainerFromElement((DependencyObject)e.OriginalSource) as ListBoxItem)?.Tag as AppEntry;
-        if (folder is null || !LinkMoves.TryMove(folder, id, before?.Id, _draft!.Apps))
+        // A program row is only there to drag while its folder is selected.
+        if (!LinkMoves.TryMove(folder!, id, before?.Id, _draft!.Apps))
         {
             ShowStatus("That program is no longer in this folder.");
         }
