@@ -439,6 +439,8 @@ public partial class LauncherWindow : Window
     {
         var draft = _draft!;
         var result = FileImports.Add(draft.Settings, draft.Apps, FileImports.DroppedPaths(e.Data), folder);
+        // Only paths are recorded, so the source must not take the drop for a move.
+        e.Effects = result.Ids.Count == 0 ? DragDropEffects.None : FileImports.Effect(e.Data, e.AllowedEffects);
         if (result.Ids.Count == 0)
         {
             ShowStatus("Nothing that was dropped could be added.");

@@ -45,5 +45,5 @@ internal static class FileImports
 		return string.IsNullOrWhiteSpace(name)?path:name;
 	}
 	internal static string[] DroppedPaths(IDataObject data){try{return data.GetDataPresent(DataFormats.FileDrop)?data.GetData(DataFormats.FileDrop) as string[]??[] :[];}catch(Exception ex) when (ex is COMException or IOException){return[];}}
-	internal static DragDropEffects Effect(IDataObject data,DragDropEffects allowed)=>data.GetDataPresent(DataFormats.FileDrop)?(allowed&DragDropEffects.Move)!=0?DragDropEffects.Move:(allowed&DragDropEffects.Copy)!=0?DragDropEffects.Copy:DragDropEffects.None:DragDropEffects.None;
+	internal static DragDropEffects Effect(IDataObject data,DragDropEffects allowed)=>data.GetDataPresent(DataFormats.FileDrop)?(allowed&DragDropEffects.Link)!=0?DragDropEffects.Link:(allowed&DragDropEffects.Copy)!=0?DragDropEffects.Copy:DragDropEffects.None:DragDropEffects.None;
 }
